@@ -41,8 +41,8 @@ namespace EBVibration
             tb_numNegEvents.Text = string.Format("{0:#,0}", ev.numNegEvent);
             sl_viewPosition.Minimum = ev.beginTime;
             // The slider stops one view range before the end, so that from + range stays within
-            // the recording.
-            sl_viewPosition.Maximum = ev.lastTime - viewRangeTime[cb_viewRange.SelectedIndex];
+            // the recording. A shorter recording keeps the maximum at the minimum.
+            sl_viewPosition.Maximum = Math.Max(sl_viewPosition.Minimum, (double)ev.lastTime - viewRangeTime[cb_viewRange.SelectedIndex]);
             updateMainTimeBar();
             updateSubTimeBar();
         }
@@ -63,29 +63,32 @@ namespace EBVibration
                 Thread.Sleep(100);
                 rawFilename = ofd.FileName;
 
-                // Shows only the part of the path after the last backslash.
-                tb_fileName.Text = rawFilename.Substring(rawFilename.LastIndexOf("\\") + 1);
-
                 // 指定されたRAWデータファイルを読み込む
                 try
                 {
-                    FileStream fs = new FileStream(rawFilename, FileMode.Open, FileAccess.Read);
+                    using FileStream fs = new FileStream(rawFilename, FileMode.Open, FileAccess.Read);
                     // The header is read first so the stream position moves past it. The remaining
                     // bytes are read into the start of rawData, so rawDataLength excludes the
                     // header.
                     if (!fsReadHeader(fs)) return;
                     FileInfo fi = new FileInfo(rawFilename);
-                    rawData = new byte[fi.Length];
-                    rawDataLength = fs.Read(rawData, 0, (int)fi.Length);
+                    byte[] data = new byte[fi.Length];
+                    rawDataLength = fs.Read(data, 0, (int)fi.Length);
+                    rawData = data;
+                    // Shows only the part of the path after the last backslash.
+                    tb_fileName.Text = rawFilename.Substring(rawFilename.LastIndexOf("\\") + 1);
                     tb_fileSize.Text = string.Format("{0:#,0}", rawDataLength);
                     fs.Close();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Any read failure leaves the previous data and the UI unchanged.
+                    // A read failure is shown and leaves the previous data and file name.
+                    this.Cursor = null;
+                    MessageBox.Show(ex.Message);
                     return;
                 }
            }
+            else return;
 
             btn_startAnalize.IsEnabled = false;
             ev.clearIndex();
@@ -245,7 +248,7 @@ namespace EBVibration
         {
             ulong newFrom = (ulong)sl_viewPosition.Value;
             ulong range = viewRangeTime[cb_viewRange.SelectedIndex];
-            sl_viewPosition.Maximum = ev.lastTime - range;
+            sl_viewPosition.Maximum = Math.Max(sl_viewPosition.Minimum, (double)ev.lastTime - range);
             sl_viewPosition.LargeChange = range;
             sl_viewPosition.SmallChange = range;
             updateMainTimeBar();
@@ -265,11 +268,11 @@ namespace EBVibration
                 Point downPos = e.GetPosition((IInputElement)img_view);
                 ulong newValue;
                 ulong range = viewRangeTime[cb_viewRange.SelectedIndex];
-                sl_viewPosition.Maximum = ev.lastTime - range;
+                sl_viewPosition.Maximum = Math.Max(sl_viewPosition.Minimum, (double)ev.lastTime - range);
 
-                // Centres the view range on the clicked time. If the click lands before range/2
-                // the ulong math wraps, which the Minimum clamp below then catches.
-                newValue = (ulong)(downPos.X  * (ev.lastTime - ev.beginTime) / 640 + sl_viewPosition.Minimum - range / 2);
+                // Centres the view range on the clicked time. A click before range/2 gives a value
+                // below Minimum, which is clamped to it before the cast to ulong.
+                newValue = (ulong)Math.Max(sl_viewPosition.Minimum, downPos.X  * (ev.lastTime - ev.beginTime) / 640 + sl_viewPosition.Minimum - range / 2);
                 if (newValue < 0) return;
                 if (newValue < sl_viewPosition.Minimum) newValue = (ulong)sl_viewPosition.Minimum;
                 if (newValue > sl_viewPosition.Maximum) newValue = (ulong)sl_viewPosition.Maximum;

@@ -73,7 +73,7 @@ namespace EBVibration
                     if (dy >= 0)
                     {
                         // 第1象限内なので、単純にラジアンから度数をに直す。
-                        r = 180.0 - radi * 180.0 / Math.PI;
+                        r = radi * 180.0 / Math.PI;
                     }
                     else
                     {
@@ -86,7 +86,7 @@ namespace EBVibration
                     if (dy >= 0)
                     {
                         // 第4象限内なので反時計回りの角度を求める。
-                        r = -180 + radi * 180.0 / Math.PI;
+                        r = -radi * 180.0 / Math.PI;
                     }
                     else
                     {

@@ -149,10 +149,6 @@ namespace EBVibration
             new shortPoint(-3,0), new shortPoint(0,-3), new shortPoint(3,0), new shortPoint(0,3)
         };
 
-        /// <summary>
-        /// The last ring repeats (4,0) instead of (0,4), so in this table that pixel is counted
-        /// twice and (0,4) is never counted.
-        /// </summary>
         public shortPoint[] offsetToVicinity_16 = new shortPoint[]
         {
             new shortPoint(-1,0), new shortPoint(0,-1), new shortPoint(1,0), new shortPoint(0,1),
@@ -166,14 +162,10 @@ namespace EBVibration
             new shortPoint(-3,1), new shortPoint(1,-3), new shortPoint(3,1), new shortPoint(1,3),
             new shortPoint(-3,-2), new shortPoint(-2,-3), new shortPoint(3,-2), new shortPoint(-2,3),
             new shortPoint(-3,2), new shortPoint(2,-3), new shortPoint(3,2), new shortPoint(2,3),
-            new shortPoint(-4,0), new shortPoint(0,-4), new shortPoint(4,0), new shortPoint(4,0)
+            new shortPoint(-4,0), new shortPoint(0,-4), new shortPoint(4,0), new shortPoint(0,4)
         };
         #endregion
 
-        /// <summary>
-        /// The (4,0) and (5,0) rings repeat an entry in the same way as the 16 table, so the entry
-        /// count is not the number of distinct neighbours.
-        /// </summary>
         public shortPoint[] offsetToVicinity_25 = new shortPoint[]
         {
             new shortPoint(-1,0), new shortPoint(0,-1), new shortPoint(1,0), new shortPoint(0,1),
@@ -187,7 +179,7 @@ namespace EBVibration
             new shortPoint(-3,1), new shortPoint(1,-3), new shortPoint(3,1), new shortPoint(1,3),
             new shortPoint(-3,-2), new shortPoint(-2,-3), new shortPoint(3,-2), new shortPoint(-2,3),
             new shortPoint(-3,2), new shortPoint(2,-3), new shortPoint(3,2), new shortPoint(2,3),
-            new shortPoint(-4,0), new shortPoint(0,-4), new shortPoint(4,0), new shortPoint(4,0),
+            new shortPoint(-4,0), new shortPoint(0,-4), new shortPoint(4,0), new shortPoint(0,4),
             new shortPoint(-4,-1), new shortPoint(-1,-4), new shortPoint(-4,1), new shortPoint(1,-4),
             new shortPoint(4,-1), new shortPoint(-1,4), new shortPoint(4,1), new shortPoint(1,4),
             new shortPoint(-3,-3), new shortPoint(3,-3), new shortPoint(-3,3), new shortPoint(3,3),
@@ -195,7 +187,7 @@ namespace EBVibration
             new shortPoint(4,-2), new shortPoint(-2,4), new shortPoint(4,2), new shortPoint(2,4),
             new shortPoint(-4,-3), new shortPoint(-3,-4), new shortPoint(-4,3), new shortPoint(3,-4),
             new shortPoint(4,-3), new shortPoint(-3,4), new shortPoint(4,3), new shortPoint(3,4),
-            new shortPoint(-5,0), new shortPoint(0,-5), new shortPoint(5,0), new shortPoint(5,0)
+            new shortPoint(-5,0), new shortPoint(0,-5), new shortPoint(5,0), new shortPoint(0,5)
         };
 
         // WPF描画非同期のためのデータを保持する変数
@@ -417,9 +409,9 @@ namespace EBVibration
                             tb_cursor1s.Text = getTimeStr(us);
                             if (downPosEValid)
                             {
-                                // The period can be negative if the end cursor is left of the
-                                // start. The cast to ulong does not keep that sign.
-                                us = (ulong)((downPosE.X - downPosS.X) * vInfo.num * analizeTimestep / GRAPH_WIDTH);
+                                // The period is the distance between the cursors, whichever side
+                                // the end cursor is on.
+                                us = (ulong)Math.Abs((downPosE.X - downPosS.X) * vInfo.num * analizeTimestep / GRAPH_WIDTH);
                                 tb_period.Text = getTimeStr(us);
                                 if (us != 0)
                                 {
@@ -442,7 +434,7 @@ namespace EBVibration
                             tb_cursor1s.Text = getTimeStr(us);
                             if (downPosEValid)
                             {
-                                us = (ulong)((downPosE.X - downPosS.X) * (viewTo - viewFrom) / GRAPH_WIDTH);
+                                us = (ulong)Math.Abs((downPosE.X - downPosS.X) * (viewTo - viewFrom) / GRAPH_WIDTH);
                                 tb_period.Text = getTimeStr(us);
                                 if (us != 0)
                                 {
@@ -481,7 +473,7 @@ namespace EBVibration
 
                             if (downPosSValid)
                             {
-                                us = (ulong)((downPosE.X - downPosS.X) * vInfo.num * analizeTimestep / GRAPH_WIDTH);
+                                us = (ulong)Math.Abs((downPosE.X - downPosS.X) * vInfo.num * analizeTimestep / GRAPH_WIDTH);
                                 tb_period.Text = getTimeStr(us);
                                 if (us != 0)
                                 {
@@ -500,7 +492,7 @@ namespace EBVibration
 
                             if (downPosSValid)
                             {
-                                us = (ulong)((downPosE.X - downPosS.X) * (viewTo - viewFrom) / GRAPH_WIDTH);
+                                us = (ulong)Math.Abs((downPosE.X - downPosS.X) * (viewTo - viewFrom) / GRAPH_WIDTH);
                                 tb_period.Text = getTimeStr(us);
                                 if (us != 0)
                                 {
@@ -535,10 +527,10 @@ namespace EBVibration
                 // approaches freqGraphRange.
                 double freq = (GRAPH_HEIGHT-1 - downPos.Y) * freqGraphRange / GRAPH_HEIGHT;
                 tb_frequency2.Text = freq.ToString()+"Hz";
-                ulong us = (ulong)(1000000 / freq);
+                ulong us = freq > 0 ? (ulong)(1000000 / freq) : 0;
                 // The period from this cursor is also written to tb_period, which replaces the
-                // value from the graph 1 cursors.
-                tb_period2.Text = tb_period.Text = getTimeStr(us);
+                // value from the graph 1 cursors. A frequency of zero or below has no period.
+                tb_period2.Text = tb_period.Text = us > 0 ? getTimeStr(us) : "";
             }
         }
 
@@ -655,11 +647,11 @@ namespace EBVibration
                 if( timeRange == TR_DISPLAYED)
                 {
                     // Turns the displayed time window into sample indexes. The clamps below keep
-                    // them inside 0 to num.
+                    // them inside 0 to num, and begin below num.
                     begin = (int)((viewFrom - ev.beginTime) / analizeTimestep);
                     last = (int)((viewTo - ev.beginTime) / analizeTimestep);
                 }
-                begin = Math.Max(0, begin);
+                begin = Math.Max(0, Math.Min(vInfo.num - 1, begin));
                 last = Math.Min(vInfo.num, last);
 
                 Point pointA, pointB;
@@ -667,9 +659,9 @@ namespace EBVibration
                 pointB = new Point(0, GRAPH_HEIGHT-1);
                 // Scales by the full max - min span of the curve, not only by the displayed slice.
                 double magni = vInfo.max - vInfo.min;
-                // Each sample is offset by half the span before scaling, so zero is drawn at the
-                // centre line that is drawn below.
-                double center = magni / 2;
+                // Each sample is offset by -min before scaling, so min is drawn at the bottom and
+                // zero at the centre line that is drawn below.
+                double center = -vInfo.min;
                 pointA.X = 0;
                 pointA.Y = GRAPH_HEIGHT-1 - (vInfo.diff[begin] + center) * GRAPH_HEIGHT / magni;
                 for (int idx = begin+1; idx < last; idx++)
@@ -811,8 +803,8 @@ namespace EBVibration
                         calcFallList(peakList, vInfo);
                         break;
                 }
-                // At least two peaks are needed to form one interval. The loops below still start
-                // from the second peak.
+                // At least two peaks are needed to form one interval. The loops below take each
+                // interval from the first peak on.
                 if (peakList.Count > 1)
                 {
                     int last = peakList.Count - 1;
@@ -821,7 +813,7 @@ namespace EBVibration
                     pointB = new Point(0, GRAPH_HEIGHT - 1);
                     Pen diffPen = new Pen(new SolidColorBrush(Colors.Navy), 1.0);
                     double freqSum = 0;
-                    for (int j = 1; j < last; j++)
+                    for (int j = 0; j < last; j++)
                     {
                         // Interval between adjacent peaks in us. Example: 5 steps of 2000 us give
                         // 10000 us, which is 100 Hz.
@@ -831,13 +823,13 @@ namespace EBVibration
                             freqSum += 1000000.0 / t;
                         }
                     }
-                    // Divides by last although at most last - 1 intervals were summed. The graph
-                    // top is then 1.2 times that average.
+                    // Divides by last, the number of intervals summed. The graph top is then 1.2
+                    // times that average.
                     freqSum /= last;
                     freqGraphRange = freqSum * 1.2;
 
                     bool first = true;
-                    for (int j = 1; j < last; j++)
+                    for (int j = 0; j < last; j++)
                     {
                         // Each frequency point is placed at the midpoint in time of its two peaks,
                         // on the same x scale as the full-span activity graph.
@@ -848,9 +840,9 @@ namespace EBVibration
                             double freq = 1000000.0 / t;
                                  // The first valid interval only sets the starting point. Lines
                                  // are drawn from the second one onwards.
+                                 pointB.Y = GRAPH_HEIGHT - 1 - freq * GRAPH_HEIGHT / freqGraphRange;
                                  if (!first)
                                 {
-                                    pointB.Y = GRAPH_HEIGHT - 1 - freq * GRAPH_HEIGHT / freqGraphRange;
                                     drawingContext.DrawLine(diffPen, pointA, pointB);
                                 }
                                 pointA.X = pointB.X;
@@ -911,6 +903,10 @@ namespace EBVibration
 
                         // 非同期に解析結果を表示する内容を更新する。
                         // 解析完了を待っていると「最大加重値が途中で変わる」ため、表示がおかしくなる。
+                        // The last step waits for a pending view, so that its result is always
+                        // shown.
+                        bool bLastStep = bRequastAbort || t + analizeTimestep >= ev.lastTime;
+                        while (bLastStep && bRequestView && !bClosing) Thread.Sleep(1);
                         if ( !bRequestView)
                         {
                             // Progress is a percentage of the span. It divides by lastTime -
@@ -921,13 +917,16 @@ namespace EBVibration
                             vInfo.Copy(copiedVInfo);
                             bRequestView = true;
                         }
-                        if (bRequastAbort) break;
+                        if (bLastStep) break;
 
                         // Yields so the UI and view thread can run between steps.
                         Thread.Sleep(1);
                         t += analizeTimestep;
 
                     }
+                    // The last view is drawn before the reset below, so that its status text
+                    // does not stay.
+                    while (bRequestView && !bClosing) Thread.Sleep(1);
                     // 内部処理の終了後に処理中表示をクリアする。ここだけWPFだから直接tb_statusを変更しちゃダメ。
                     this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                     {
@@ -958,9 +957,12 @@ namespace EBVibration
                     // WPFのobjectをコピーを渡す処理は非同期に出来ないようだ。
                     Bitmap bmp_weight = weightingInfo.GenBitmap(previewKind, copiedWeightingTable, copiedDiffTable, copiedMaxWeight);
 
-                    this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+                    // Waits until the UI has drawn the snapshot, so that the analysis thread does not
+                    // overwrite it before then.
+                    this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                     {
                         updateWeightingView(bmp_weight);
+                        bmp_weight.Dispose();
                         updateVibrationGraph(copiedVInfo);
                         updateFrequencyGraph(copiedVInfo);
                         tb_status.Text = "解析中・・・" + progress.ToString()+"%";
@@ -968,8 +970,7 @@ namespace EBVibration
                     DoEvents();
 
                     Thread.Sleep(200);
-                    // Cleared after a 200 ms pause, which limits redraws to about five per second
-                    // and keeps the snapshot stable while it is queued.
+                    // Cleared after a 200 ms pause, which limits redraws to about five per second.
                     bRequestView = false;
                 }
                 else
