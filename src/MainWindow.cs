@@ -132,7 +132,7 @@ namespace EBVibration
 
             // 極性を指定する。
             public const int POL_BOTH = 0;
-            public const int POL_POS_OLNY = 1;
+            public const int POL_POS_ONLY = 1;
             public const int POL_NEG_ONLY = 2;
             public int pol;
 
@@ -148,7 +148,7 @@ namespace EBVibration
             public void Update(EventBase.Event e )
             {
                 // 極性を指定していて、イベントの極性が一致しなければ何もせず戻る。
-                if ((pol == POL_POS_OLNY && e.p == 0) || (pol == POL_NEG_ONLY && e.p == 1)) return;
+                if ((pol == POL_POS_ONLY && e.p == 0) || (pol == POL_NEG_ONLY && e.p == 1)) return;
 
                 // 無効な画素で始めてパルスを受信した時、パルス開始時刻を記録する。
                 if (bValid == false)
@@ -290,7 +290,7 @@ namespace EBVibration
                         }
                     }
                 }
-                else if (maxWeight > 0 && kind == PV_DIFFERNTIAL)
+                else if (maxWeight > 0 && kind == PV_DIFFERENTIAL)
                 {
                     for (int y = 0; y < 480; y++)
                     {

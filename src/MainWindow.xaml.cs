@@ -32,7 +32,7 @@ namespace EBVibration
             InitializeComponent();
             // The vibration tab is set up before the combo boxes below get items, so its controls
             // exist when their handlers first run.
-            InitalizeVibrationTab();
+            InitializeVibrationTab();
 
             cb_viewRange.Items.Clear();
             for (int i = 0; i < viewRangeStr.Length; i++)

@@ -39,7 +39,7 @@ namespace EBVibration
         /// </summary>
         string[] vicinityStr = new string[] { "1", "2", "3", "4", "5" };
         /// <summary>
-        /// The index of each entry must equal PV_WEIGHTING and PV_DIFFERNTIAL, because previewKind
+        /// The index of each entry must equal PV_WEIGHTING and PV_DIFFERENTIAL, because previewKind
         /// is taken straight from the combo box index.
         /// </summary>
         string[] previewStr = new string[] { "重みづけ", "画素差分" };
@@ -56,7 +56,7 @@ namespace EBVibration
 
         const int NUM_VICINITY = 5;
         const int PV_WEIGHTING = 0;
-        const int PV_DIFFERNTIAL = 1;
+        const int PV_DIFFERENTIAL = 1;
         /// <summary>
         /// Passed to GenBitmap when no preview kind applies; it matches neither branch there, so an
         /// all-white image is produced.
@@ -104,7 +104,7 @@ namespace EBVibration
         /// Checked once per time step in thread_analize, so an abort takes effect only at the end
         /// of the current step.
         /// </summary>
-        bool bRequastAbort = false;
+        bool bRequestAbort = false;
         int analizePolarity;
         ulong analizeTimeout;
         ulong analizeTimestep;
@@ -281,7 +281,7 @@ namespace EBVibration
         /// Must run after InitializeComponent, since it fills the named controls and assigns the
         /// graph images.
         /// </summary>
-        private void InitalizeVibrationTab()
+        private void InitializeVibrationTab()
         {
             // 重みづけ解析用のテーブルを初期化する。すべての画素の状態を記録する。
             for (short y = 0; y < 480; y++)
@@ -301,12 +301,12 @@ namespace EBVibration
             }
             cb_resolution.SelectedIndex = 0;
 
-            cb_vincity.Items.Clear();
+            cb_vicinity.Items.Clear();
             for (int i = 0; i < vicinityStr.Length; i++)
             {
-                cb_vincity.Items.Add(vicinityStr[i]);
+                cb_vicinity.Items.Add(vicinityStr[i]);
             }
-            cb_vincity.SelectedIndex = 0;
+            cb_vicinity.SelectedIndex = 0;
 
             cb_preview.Items.Clear();
             for (int i = 0; i < previewStr.Length; i++)
@@ -549,7 +549,7 @@ namespace EBVibration
             // Resulting step in us. Example: 10 ms at "x10" gives 10 * 100 = 1000 us.
             analizeTimestep = timeoutMs * resolutionRatio[cb_resolution.SelectedIndex];
 
-            switch (cb_vincity.SelectedIndex)
+            switch (cb_vicinity.SelectedIndex)
             {
                 case 0:
                     weightingInfo.offsetToVicinity = offsetToVicinity_1;
@@ -573,14 +573,14 @@ namespace EBVibration
             btn_startAnalize.IsEnabled = false;
             btn_abortAnalize.IsEnabled = true;
             tb_status.Text = "解析中・・・";
-            bRequastAbort = false;
+            bRequestAbort = false;
             // The request is picked up by thread_analize only once indexing is not in progress.
             bRequestAnalize = true;
        }
 
         private void btn_abortAnalize_Click(object sender, RoutedEventArgs e)
         {
-            bRequastAbort = true;
+            bRequestAbort = true;
         }
 
         /// <summary>
@@ -905,7 +905,7 @@ namespace EBVibration
                         // 解析完了を待っていると「最大加重値が途中で変わる」ため、表示がおかしくなる。
                         // The last step waits for a pending view, so that its result is always
                         // shown.
-                        bool bLastStep = bRequastAbort || t + analizeTimestep >= ev.lastTime;
+                        bool bLastStep = bRequestAbort || t + analizeTimestep >= ev.lastTime;
                         while (bLastStep && bRequestView && !bClosing) Thread.Sleep(1);
                         if ( !bRequestView)
                         {

@@ -156,7 +156,7 @@ namespace EBVibration
                 else if (text.Contains("camera_integrator_name"))
                 {
                     string name = text.Substring(text.LastIndexOf(" ") + 1);
-                    tb_camraName.Text = name;
+                    tb_cameraName.Text = name;
                 }
             }
             return true;
