@@ -45,8 +45,9 @@ namespace EBVibration
             public DecoderState state;
         }
 
-        const int DECODER_EVT20 = 0;
-        const int DECODER_EVT21 = 1;
+        public const int DECODER_EVT20 = 0;
+        public const int DECODER_EVT21 = 1;
+        public const int DECODER_EVT30 = 2;
 
         // インデックスは1ms毎に作成する。
         const ulong INDEX_INTERVAL = 1000;

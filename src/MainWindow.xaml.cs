@@ -18,7 +18,7 @@ namespace EBVibration
         int rawDataLength = 0;
 
 
-        EventBase ev = new EventBase(2);
+        EventBase ev = new EventBase(EventBase.DECODER_EVT30);
         Thread th_index;
 
         /// <summary>

@@ -137,17 +137,17 @@ namespace EBVibration
                 if (text.Contains("evt 3.0"))
                 {
                     // Decoder selector values: 2 for EVT 3.0, 1 for EVT 2.1, and 0 for EVT 2.0.
-                    ev.resetDecoder(2);
+                    ev.resetDecoder(EventBase.DECODER_EVT30);
                     tb_format.Text = "EVT 3.0";
                 }
                 else if (text.Contains("evt 2.1"))
                 {
-                    ev.resetDecoder(1);
+                    ev.resetDecoder(EventBase.DECODER_EVT21);
                     tb_format.Text = "EVT 2.1";
                 }
                 else if (text.Contains("evt 2.0"))
                 {
-                    ev.resetDecoder(0);
+                    ev.resetDecoder(EventBase.DECODER_EVT20);
                     tb_format.Text = "EVT 2.0";
                     // An EVT 2.0 line ends header parsing at once, unlike the other formats, which
                     // continue until an end line or a non-header byte.
@@ -203,7 +203,7 @@ namespace EBVibration
                 {
                     for (int x = 0; x < (markerWidth); x++)
                     {
-                        if (markerPosition + x >= 0 && markerPosition + x < SUB_TIMEBAR_WIDTH)
+                        if (markerPosition + x >= 0 && markerPosition + x < TIMEBAR_WIDTH)
                             bmp_mainTimeBar.SetPixel(markerPosition + x, y, cNavy);
                     }
                 }
