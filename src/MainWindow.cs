@@ -66,7 +66,7 @@ namespace EBVibration
                 int dy = p.y - y;
                 int dx = p.x - x;
 
-                double radi = Math.Acos((double)dy / this.Distance(p));
+                double radi = Math.Acos(dy / this.Distance(p));
 
                 if (dx >= 0)
                 {

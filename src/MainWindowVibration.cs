@@ -389,7 +389,7 @@ namespace EBVibration
         {
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                downPosS = e.GetPosition((IInputElement)img_graph1);
+                downPosS = e.GetPosition(img_graph1);
                 downPosSValid = true;
 
                 LineGeometry line = new LineGeometry();
@@ -455,7 +455,7 @@ namespace EBVibration
             }
             if (e.RightButton == MouseButtonState.Pressed)
             {
-                downPosE = e.GetPosition((IInputElement)img_graph1);
+                downPosE = e.GetPosition(img_graph1);
                 downPosEValid = true;
 
                 LineGeometry line = new LineGeometry();
@@ -517,7 +517,7 @@ namespace EBVibration
         {
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                Point downPos = e.GetPosition((IInputElement)img_graph2);
+                Point downPos = e.GetPosition(img_graph2);
                 LineGeometry line = new LineGeometry();
                 line.StartPoint = new Point(0, downPos.Y);
                 line.EndPoint = new Point(GRAPH_WIDTH,  downPos.Y);

@@ -265,7 +265,7 @@ namespace EBVibration
             {
                 // The position is measured on img_view, which is also 640 wide, and not on the
                 // time bar itself.
-                Point downPos = e.GetPosition((IInputElement)img_view);
+                Point downPos = e.GetPosition(img_view);
                 ulong newValue;
                 ulong range = viewRangeTime[cb_viewRange.SelectedIndex];
                 sl_viewPosition.Maximum = Math.Max(sl_viewPosition.Minimum, (double)ev.lastTime - range);
